@@ -1,0 +1,288 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Reflection;
+using BepInEx;
+using BepInEx.Bootstrap;
+using BepInEx.Configuration;
+using HarmonyLib;
+using WorldCache;
+
+namespace WorldCache;
+
+/// <summary>   A world key.  </summary>
+internal static class WorldKey
+{
+    /// <summary>
+    ///     The world's own part of the key.</summary>
+    /// <param name="world">    The world.</param>
+    /// <returns>
+    ///     The seed, uid, versions and starting keys of the world.</returns>
+    internal static SortedDictionary<string, string> World(global::World world) => new SortedDictionary<string, string>(StringComparer.Ordinal)
+    {
+	    ["world:seed"] = world.m_seed.ToString(CultureInfo.InvariantCulture),
+	    ["world:seedName"] = world.m_seedName ?? "",
+	    ["world:uid"] = world.m_uid.ToString(CultureInfo.InvariantCulture),
+	    ["world:version"] = world.m_worldVersion.ToString(),
+	    ["world:game"] = Version.GetVersionString(false),
+	    ["world:keys"] = string.Join(",", (world.m_startingGlobalKeys ?? new List<string>()).OrderBy(k => k, StringComparer.Ordinal))
+    };
+
+    /// <summary>
+    ///     Generation.</summary>
+    /// <returns>
+    ///     A SortedDictionary&lt;string,string&gt;</returns>
+    internal static SortedDictionary<string, string> Generation() => Patches("gen:", IsGeneration);
+
+    /// <summary>
+    ///     Query if 'm' is generation.</summary>
+    /// <param name="m">    The MethodBase to process.</param>
+    /// <returns>
+    ///     True if generation, false if not.</returns>
+    private static bool IsGeneration(MethodBase m)
+    {
+	    // Methods named "RPC_…" or containing "GlobalKey" are dropped before the type checks, so
+	    // they never count, even on WorldGenerator or HeightmapBuilder.
+	    string name = m.Name;
+	    if (name.StartsWith("RPC_", StringComparison.Ordinal) || name.IndexOf("GlobalKey", StringComparison.Ordinal) >= 0)
+		    return false;
+	    if (m.DeclaringType == typeof(global::WorldGenerator) || m.DeclaringType == typeof(global::HeightmapBuilder))
+		    return true;
+	    // From Heightmap only Generate counts; from ZoneSystem only SpawnZone, the Generate* and
+	    // Place* methods and the three ground queries.
+	    if (m.DeclaringType == typeof(global::Heightmap)) return name == "Generate";
+	    return m.DeclaringType == typeof(ZoneSystem) && (name == "SpawnZone" || name.StartsWith("Generate", StringComparison.Ordinal) ||
+	                                                     name.StartsWith("Place", StringComparison.Ordinal) || name == "GetGroundHeight" || name == "GetSolidHeight" ||
+	                                                     name == "GetGroundData");
+    }
+
+    /// <summary>   Map.    </summary>
+    /// <returns>   A SortedDictionary&lt;string,string&gt;</returns>
+    internal static SortedDictionary<string, string> Map() => Patches("map:",
+	    delegate(MethodBase m) { return m.DeclaringType == typeof(Minimap) && MapMethods.Contains(m.Name); });
+
+    /// <summary>   The loaded mods and their versions.  </summary>
+    /// <returns>   A new instance of the SortedDictionary&lt;string, string&gt; class. </returns>
+    internal static SortedDictionary<string, string> Mods()
+    {
+	    // Ordinal sorting keeps the order the same from run to run, which the signature hash
+	    // depends on.
+	    SortedDictionary<string, string> result = new SortedDictionary<string, string>(StringComparer.Ordinal);
+	    foreach (PluginInfo plugin in Chainloader.PluginInfos.Values)
+	    {
+		    string guid = plugin.Metadata.GUID;
+		    // This add-on and the ignored mods never enter the key.
+		    if (guid == Plugin.ModGuid || Ignored(guid)) continue;
+		    result["mod:" + guid] = plugin.Metadata.Version.ToString();
+	    }
+	    return result;
+    }
+
+    /// <summary>
+    ///     Whether the mod is left out of the key.</summary>
+    /// <returns>
+    ///     True if ignored, false if not.</returns>
+    private static bool Ignored(string guid) => Plugin.IgnoredMods.Contains(guid);
+
+    /// <summary>   Patches.    </summary>
+    /// <param name="prefix">   The prefix.  </param>
+    /// <param name="wanted">   The wanted.  </param>
+    /// <returns>   A SortedDictionary&lt;string,string&gt;</returns>
+    private static  SortedDictionary<string, string> Patches(string prefix, Func<MethodBase, bool> wanted)
+    {
+	    Dictionary<string, SortedSet<string>> who = new Dictionary<string, SortedSet<string>>(StringComparer.Ordinal);
+	    Dictionary<string, PluginInfo> plugins = new Dictionary<string, PluginInfo>(StringComparer.Ordinal);
+	    // Works on a copy of the patched-method list.
+	    foreach (MethodBase method in Harmony.GetAllPatchedMethods().ToList())
+	    {
+		    // Methods without a declaring type are skipped, since the entry text below uses its
+		    // name.
+		    if (method?.DeclaringType == null || !wanted(method)) continue;
+		    Patches patches = Harmony.GetPatchInfo(method);
+		    if (patches == null) continue;
+		    foreach (Patch patch in patches.Prefixes.Concat(patches.Postfixes).Concat(patches.Transpilers).Concat(patches.Finalizers))
+		    {
+			    Assembly assembly = patch.PatchMethod?.DeclaringType?.Assembly;
+			    // Patches from this add-on's own assembly never count.
+			    if (assembly == typeof(Plugin).Assembly) continue;
+			    PluginInfo plugin = PluginOf(assembly);
+			    // A patch not traced to a loaded plugin is keyed by its Harmony owner as
+			    // "harmony:<owner>"; it gets version "?" and no settings hash.
+			    string guid = plugin != null ? plugin.Metadata.GUID : "harmony:" + patch.owner;
+			    if (Ignored(guid)) continue;
+			    if (plugin != null) plugins[guid] = plugin;
+			    // One sorted set per owner, so a prefix and a postfix on the same method add one
+			    // name, e.g. "ZoneSystem.SpawnZone".
+			    if (!who.TryGetValue(guid, out SortedSet<string> set)) who[guid] = set = 
+				    new SortedSet<string>(StringComparer.Ordinal);
+			    set.Add(method.DeclaringType.Name + "." + method.Name);
+		    }
+	    }
+	    SortedDictionary<string, string> result = new SortedDictionary<string, string>(StringComparer.Ordinal);
+	    foreach (KeyValuePair<string, SortedSet<string>> entry in who)
+	    {
+		    string version = "?";
+		    string config = "";
+		    if (plugins.TryGetValue(entry.Key, out PluginInfo plugin))
+		    {
+			    version = plugin.Metadata.Version.ToString();
+			    // Owners for which Stages.IsRegistrant is true get no settings hash, so changing
+			    // their settings leaves this entry as it was.
+			    if (!Stages.IsRegistrant(entry.Key)) config = " cfg " + ConfigHash(plugin);
+		    }
+		    // Example value: "1.2.0 cfg 3f9a0c1d [Heightmap.Generate,ZoneSystem.SpawnZone]" under
+		    // the key prefix + owner.
+		    result[prefix + entry.Key] = version + config + " [" + string.Join(",", entry.Value) + "]";
+	    }
+	    return result;
+    }
+
+    /// <summary>   The plugins, by their assembly.  </summary>
+    private static readonly Dictionary<Assembly, PluginInfo> byAssembly = new Dictionary<Assembly, PluginInfo>();
+
+    /// <summary>   Plugin of.   </summary>
+    /// <param name="assembly"> The assembly.    </param>
+    /// <returns>   A PluginInfo.   </returns>
+    internal static PluginInfo PluginOf(Assembly assembly)
+    {
+	    if (assembly == null) return null;
+	    // A cached null is searched again, so a plugin whose instance appears later is still
+	    // found.
+	    if (byAssembly.TryGetValue(assembly, out PluginInfo plugin) && plugin != null) return plugin;
+	    PluginInfo found = null;
+	    foreach (PluginInfo candidate in Chainloader.PluginInfos.Values)
+		    if (candidate.Instance != null && candidate.Instance.GetType().Assembly == assembly)
+		    {
+			    found = candidate;
+			    break;
+		    }
+	    byAssembly[assembly] = found;
+	    return found;
+    }
+
+    /// <summary>   A short hash of the plugin's settings.   </summary>
+    /// <param name="plugin">   The plugin.  </param>
+    /// <returns>   A string.   </returns>
+    private static string ConfigHash(PluginInfo plugin)
+    {
+	    try
+	    {
+		    ConfigFile config = plugin.Instance?.Config;
+		    // "-" when the plugin has no instance or no settings file.
+		    if (config == null) return "-";
+		    List<string> entries = new List<string>();
+		    foreach (ConfigDefinition key in config.Keys.ToList())
+		    {
+			    ConfigEntryBase entry = config[key];
+			    // Invariant culture keeps numbers the same on every locale, e.g. 0.5 is always
+			    // "0.5".
+			    entries.Add(key.Section + "/" + key.Key + "=" +
+			                Convert.ToString(entry?.BoxedValue, CultureInfo.InvariantCulture));
+		    }
+		    // Sorted, so the order of the settings does not change the hash.
+		    entries.Sort(StringComparer.Ordinal);
+		    return Codec.Hash(string.Join("\n", entries)).Substring(0, 8);
+	    }
+	    catch (Exception e)
+	    {
+		    // Any failure still yields a fixed text, e.g. "err:NullReferenceException", so the key
+		    // can still be built.
+		    return "err:" + e.GetType().Name;
+	    }
+    }
+
+    /// <summary>   Signature.   </summary>
+    /// <param name="groups">   The parts of the key.    </param>
+    /// <returns>   A string.   </returns>
+    internal static string Signature(params IDictionary<string, string>[] groups) =>
+        Codec.Hash(string.Join("\n", groups.SelectMany(g => g).Select(kv => kv.Key + "=" + kv.Value)));
+
+    /// <summary>
+    ///     Serializes the given parts.</summary>
+    /// <param name="parts">    The parts.</param>
+    /// <returns>
+    ///     A string.</returns>
+    internal static string Serialize(IDictionary<string, string> parts) =>
+        string.Join("\x1F", parts.Select(kv => kv.Key + "\x1E" + kv.Value));
+
+    /// <summary>
+    ///     Deserializes the given text.</summary>
+    /// <param name="text"> The serialized text.</param>
+    /// <returns>
+    ///     A Dictionary&lt;string,string&gt;</returns>
+    internal static Dictionary<string, string> Deserialize(string text)
+    {
+	    Dictionary<string, string> result = new Dictionary<string, string>(StringComparer.Ordinal);
+	    // Null or empty text gives an empty dictionary.
+	    if (string.IsNullOrEmpty(text)) return result;
+	    foreach (string entry in text.Split('\x1F'))
+	    {
+		    int separator = entry.IndexOf('\x1E');
+		    // Entries without a separator or with an empty name are skipped; the value is
+		    // everything after the first separator, and a repeated name keeps the last value.
+		    if (separator > 0) result[entry.Substring(0, separator)] = entry.Substring(separator + 1);
+	    }
+	    return result;
+    }
+
+    /// <summary>   Describes the given before.     </summary>
+    /// <param name="before">   The before.  </param>
+    /// <param name="now">      The now.     </param>
+    /// <returns>   A string.   </returns>
+    internal static string Describe(IDictionary<string, string> before, IDictionary<string, string> now)
+    {
+	    List<string> changes = new List<string>();
+	    foreach (KeyValuePair<string, string> entry in now)
+	    {
+		    if (!before.TryGetValue(entry.Key, out string was)) changes.Add(Name(entry.Key) + " добавлен (" + entry.Value + ")");
+		    else if (was != entry.Value) changes.Add(Name(entry.Key) + ": " + was + " → " + entry.Value);
+	    }
+	    foreach (KeyValuePair<string, string> entry in before)
+	    {
+		    if (!now.ContainsKey(entry.Key)) changes.Add(Name(entry.Key) + " убран");
+	    }
+	    // Lists additions first, then changes, then removals, e.g. "мод example.mod: 1.0 → 1.1;
+	    // мир/seed убран".
+	    return changes.Count == 0 ? "(нет различий)" : string.Join("; ", changes);
+    }
+
+    /// <summary>   Name.     </summary>
+    /// <param name="part"> The key of the part. </param>
+    /// <returns>   A string.   </returns>
+    private static string Name(string part)
+    {
+	    // Splits at the first colon only: "gen:harmony:abc" becomes prefix "gen" and name
+	    // "harmony:abc". Text without a prefix before a colon comes back unchanged.
+	    int colon = part.IndexOf(':');
+	    string prefix = colon > 0 ? part.Substring(0, colon) : "";
+	    string name = colon > 0 ? part.Substring(colon + 1) : part;
+	    switch (prefix)
+	    {
+		    case "gen":
+			    return "мод генерации " + name;
+		    case "map":
+			    return "мод карты " + name;
+		    case "mod":
+			    return "мод " + name;
+		    case "world":
+			    return "мир/" + name;
+		    default: return part;
+	    }
+    }
+
+    /// <summary>
+    ///     Generation owners.</summary>
+    /// <returns>
+    ///     A string.</returns>
+    internal static string GenerationOwners()
+    {
+	    SortedDictionary<string, string> owners = Generation();
+	    // Substring(4) removes the "gen:" prefix that every key from Generation carries.
+	    return owners.Count == 0 ? "никто (кроме игры)" : string.Join("; ", owners.Select(kv => kv.Key.Substring(4) + " " + kv.Value));
+    }
+
+    /// <summary>
+    ///     Map methods.</summary>
+    private static readonly string[] MapMethods = { "GenerateWorldMap", "GetPixelColor", "GetMaskColor" };
+}
