@@ -32,4 +32,16 @@ internal sealed class Stage
   internal long Saves;
   internal string Title;
 }
+
+/// <summary>
+/// Off is the default, so a stage is Off until it is checked; Waiting for its key, Checking its
+/// cached pieces, Ready to serve.
+/// </summary>
+internal enum StageState { Off, Waiting, Checking, Ready }
+
+/// <summary>Bits of Stage.Flags, handed to the encoder with each entry (Codec.Shuffle4 is bit 1).</summary>
+internal static class StageFlags
+{
+  internal const int ServerWritable = 2;
+}
 }

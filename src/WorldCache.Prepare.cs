@@ -12,6 +12,12 @@ using UnityEngine;
 
 namespace WorldCache
 {
+    /// <summary>
+    /// The first three are the modes offered in the settings, in this order; Entry and Points are
+    /// the runs of the first-entry question and of an invitation.
+    /// </summary>
+    internal enum PrepareMode { Smart, AroundMe, WholeWorld, Entry, Points }
+
     internal static class Prepare
     {
         private sealed class Area

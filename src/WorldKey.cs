@@ -73,7 +73,7 @@ internal static class WorldKey
 	    {
 		    string guid = plugin.Metadata.GUID;
 		    // This add-on and the ignored mods never enter the key.
-		    if (guid == Plugin.ModGuid || Ignored(guid)) continue;
+		    if (guid == Plugin.Guid || Ignored(guid)) continue;
 		    result["mod:" + guid] = plugin.Metadata.Version.ToString();
 	    }
 	    return result;

@@ -145,7 +145,7 @@ public static class AdminMenuTab
             rows.Add(new[]
             {
                 Plugin.Pick(stage.Title ?? stage.Id),
-                stage.Owner == Plugin.ModGuid ? T("игра", "game") : stage.Owner,
+                stage.Owner == Plugin.Guid ? T("игра", "game") : stage.Owner,
                 Plugin.StateName(stage.State),
                 Plugin.Megabytes(bytes),
                 $"{stage.Hits}/{stage.Misses}/{stage.Saves}"

@@ -1,0 +1,61 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Text;
+using BepInEx;
+using BepInEx.Bootstrap;
+
+namespace WorldCache.Tests
+{
+    /// <summary>
+    /// The start of example/Program.cs in this process (each test runs in a process of its own:
+    /// tests/run.sh), its output captured; or the example itself as a process of its own.
+    /// </summary>
+    internal sealed class TestGame
+    {
+        static readonly StringBuilder output = new StringBuilder();
+        internal readonly string Dir;
+        internal readonly GameHost Host;
+
+        internal static string NewDir() => Directory.CreateTempSubdirectory("wc-test-").FullName;
+
+        internal TestGame(string dir = null)
+        {
+            Dir = dir ?? NewDir();
+            Console.SetOut(TextWriter.Synchronized(new StringWriter(output)));
+            GameOptions options = GameOptions.Parse(new[] { "--dir", Dir });
+            Paths.SetGameRoot(options.Dir);
+            Host = new GameHost(options);
+            Chainloader.Start(typeof(Plugin).Assembly);
+        }
+
+        internal static string Output { get { lock (output) return output.ToString(); } }
+
+        /// <summary>Runs the commands; returns what they printed.</summary>
+        internal string Run(params string[] commands)
+        {
+            int from = Output.Length;
+            foreach (string c in commands) Host.Command(c);
+            return Output.Substring(from);
+        }
+
+        internal string Save => Path.Combine(Dir, "save", "worldcache");
+
+        /// <summary>The example started as a process with these options, the commands on its input.</summary>
+        internal static string Example(string options, params string[] commands)
+        {
+            string config = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/')));
+            string dll = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../example/bin", config, "net10.0/Example.dll"));
+            var start = new ProcessStartInfo("dotnet", "\"" + dll + "\" " + options)
+            {
+                RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false
+            };
+            using Process p = Process.Start(start);
+            foreach (string c in commands) p.StandardInput.WriteLine(c);
+            p.StandardInput.Close();
+            string text = p.StandardOutput.ReadToEnd();
+            p.WaitForExit();
+            return text;
+        }
+    }
+}
