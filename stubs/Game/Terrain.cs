@@ -191,6 +191,8 @@ public class ZoneSystem : MonoBehaviour
 
     public bool IsLoaded => queue.Count == 0 && asked.Count == 0 && distantReady;
 
+    internal IEnumerable<HeightmapBuilder.HMBuildData> ReadyZones => ready.Values;
+
     /// <summary>The zones around the current point that are ready, and how many of them the builder built.</summary>
     internal (int ready, int built) Around()
     {

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text;
 using BepInEx;
 using BepInEx.Bootstrap;
@@ -19,14 +20,15 @@ namespace WorldCache.Tests
 
         internal static string NewDir() => Directory.CreateTempSubdirectory("wc-test-").FullName;
 
-        internal TestGame(string dir = null)
+        /// <summary>The game started with the plug-in and the plugins of these assemblies.</summary>
+        internal TestGame(string dir = null, params System.Reflection.Assembly[] more)
         {
             Dir = dir ?? NewDir();
             Console.SetOut(TextWriter.Synchronized(new StringWriter(output)));
             GameOptions options = GameOptions.Parse(new[] { "--dir", Dir });
             Paths.SetGameRoot(options.Dir);
             Host = new GameHost(options);
-            Chainloader.Start(typeof(Plugin).Assembly);
+            Chainloader.Start(new[] { typeof(Plugin).Assembly }.Concat(more).ToArray());
         }
 
         internal static string Output { get { lock (output) return output.ToString(); } }
