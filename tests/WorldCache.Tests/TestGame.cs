@@ -24,6 +24,8 @@ namespace WorldCache.Tests
         internal TestGame(string dir = null, params System.Reflection.Assembly[] more)
         {
             Dir = dir ?? NewDir();
+            // the test itself holds a pool thread: the plug-in's background checks get threads of their own
+            System.Threading.ThreadPool.SetMinThreads(16, 16);
             Console.SetOut(TextWriter.Synchronized(new StringWriter(output)));
             GameOptions options = GameOptions.Parse(new[] { "--dir", Dir });
             Paths.SetGameRoot(options.Dir);
