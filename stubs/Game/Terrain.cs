@@ -157,7 +157,7 @@ public class ZoneSystem : MonoBehaviour
         instance = this;
         // a few places of interest, from the seed
         var random = new System.Random(WorldGenerator.instance?.m_world.m_seed ?? 0);
-        string[] names = { "Altar", "Ruin", "Tower", "Trader" };
+        string[] names = { "Altar", "Altar", "Altar", "Altar", "Altar", "Trader", "Trader", "Ruin", "Ruin", "Ruin", "Tower", "Tower" };
         foreach (string place in names)
         {
             double angle = random.NextDouble() * Math.PI * 2, distance = 600 + random.NextDouble() * 3000;

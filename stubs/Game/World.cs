@@ -104,7 +104,7 @@ public class WorldGenerator
         float d = Mathf.Sqrt(wx * wx + wy * wy);
         float land = Land(wx, wy, d);
         float hills = Fbm(wx / 300f, wy / 300f, 3, 23);
-        float bumps = coarse ? 0f : Fbm(wx / 20f, wy / 20f, 2, 29) * 1.5f;
+        float bumps = coarse ? 0f : Ground(wx, wy);
         float height = 30f + land * 60f;
         switch (biome)
         {
@@ -124,6 +124,13 @@ public class WorldGenerator
     {
         float d = Mathf.Sqrt(wx * wx + wy * wy);
         return new BiomeSector { m_biome = GetBiome(wx, wy), m_ring = Mathf.FloorToInt(d / 1500f) };
+    }
+
+    /// <summary>The ground's small relief: stones and hollows of a few metres, a warped noise of many octaves.</summary>
+    float Ground(float wx, float wy)
+    {
+        float qx = Fbm(wx / 40f, wy / 40f, 8, 41), qy = Fbm(wx / 40f + 5.2f, wy / 40f + 1.3f, 8, 43);
+        return (Fbm(wx / 18f + qx * 3f, wy / 18f + qy * 3f, 10, 29) - 0.5f) * 3f;
     }
 
     /// <summary>Above 0 on land: noise, falling off towards the edge of the disc.</summary>
