@@ -126,8 +126,19 @@ public class WorldGenerator
         return new BiomeSector { m_biome = GetBiome(wx, wy), m_ring = Mathf.FloorToInt(d / 1500f) };
     }
 
-    /// <summary>The ground's small relief: stones and hollows of a few metres, a warped noise of many octaves.</summary>
+    /// <summary>The ground's small relief at a point: the mean of 5x5 samples over the metre around it, so
+    /// that the detail does not alias.</summary>
     float Ground(float wx, float wy)
+    {
+        float sum = 0f;
+        for (int j = -2; j <= 2; j++)
+            for (int i = -2; i <= 2; i++)
+                sum += Relief(wx + i * 0.2f, wy + j * 0.2f);
+        return sum / 25f;
+    }
+
+    /// <summary>Stones and hollows of a few metres: a warped noise of many octaves.</summary>
+    float Relief(float wx, float wy)
     {
         float qx = Fbm(wx / 40f, wy / 40f, 8, 41), qy = Fbm(wx / 40f + 5.2f, wy / 40f + 1.3f, 8, 43);
         return (Fbm(wx / 18f + qx * 3f, wy / 18f + qy * 3f, 10, 29) - 0.5f) * 3f;

@@ -49,7 +49,11 @@ namespace WorldCache.Tests
         public void WaitRunThatUsedAllItsPlacesCarriesOnAsSmart()
         {
             var game = new TestGame();
-            game.Run("world delta 9", "press right");
+            game.Run("world delta 9");
+            // few places: a small circle around the player and no places of interest
+            Plugin.AroundRadius.Value = 100f;
+            HarmonyLib.Traverse.Create(ZoneSystem.instance).Field("m_locationIcons").GetValue<System.Collections.IDictionary>().Clear();
+            game.Run("press right");
             for (int i = 0; i < 40 && Prepare.Mode == PrepareMode.Entry; i++) game.Run("wait 0.5");
             Assert.Contains("preparing finished: Done: everything is prepared", TestGame.Output);
             Assert.Equal(PrepareMode.Smart, Prepare.Mode);

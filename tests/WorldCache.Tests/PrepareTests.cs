@@ -58,8 +58,12 @@ namespace WorldCache.Tests
         public void RunFinishesOnItsVolumeAndTheBarSaysSoForSixSeconds()
         {
             var game = Preparing("around", 16);
-            Plugin.PrepareSleepMs.Value = 0;
-            for (int i = 0; i < 40 && Prepare.Running; i++) game.Run("wait 0.5");
+            game.Run("wait 1");
+            // a large piece written during the run counts towards its volume
+            var large = new byte[17 << 20];
+            new System.Random(1).NextBytes(large);
+            Stages.Save(HeightmapProvider.Id, "large", "0", large);
+            for (int i = 0; i < 20 && Prepare.Running; i++) game.Run("wait 0.5");
             Assert.Equal("Done: the volume is reached", Prepare.Finished);
             Assert.True(Prepare.WrittenBytes >= 16 << 20);
             Assert.Contains("Done: the volume is reached", Bar(game));
