@@ -150,7 +150,7 @@ public class ZoneSystem : MonoBehaviour
     readonly List<Vector2s> asked = new List<Vector2s>();
     readonly Dictionary<(int, int), HeightmapBuilder.HMBuildData> ready = new Dictionary<(int, int), HeightmapBuilder.HMBuildData>();
     Vector3 center, distantCenter;
-    bool distantReady, reported = true;
+    bool active, distantReady, reported = true;
 
     void Awake()
     {
@@ -173,6 +173,7 @@ public class ZoneSystem : MonoBehaviour
     /// <summary>The zones around this point are wanted now, nearest first, and the distant tile under it.</summary>
     internal void LoadAround(Vector3 point)
     {
+        active = true;
         center = point;
         Vector2s middle = GetZone(point);
         queue.Clear();
@@ -212,7 +213,7 @@ public class ZoneSystem : MonoBehaviour
     {
         WorldGenerator worldGen = WorldGenerator.instance;
         HeightmapBuilder builder = HeightmapBuilder.instance;
-        if (worldGen == null || builder == null) return;
+        if (!active || worldGen == null || builder == null) return;
         if (queue.Count > 0) { asked.Add(queue[0]); queue.RemoveAt(0); }
         foreach (Vector2s zone in asked.ToList())
         {

@@ -60,7 +60,7 @@ namespace WorldCache.Tests
         [Fact]
         public void SpotCheckThrowsAwayAStageTheGenerationNoLongerMatches()
         {
-            var game = new TestGame(null, typeof(Probe).Assembly);
+            var game = new TestGame("", typeof(Probe).Assembly);
             game.Run("world beta 7", "wait 1", "leave");
             Assert.Contains("cached pieces match", Checked(game));
 

@@ -22,7 +22,7 @@ namespace WorldCache.Tests
             string dir = TestGame.NewDir(), config = Path.Combine(dir, "BepInEx", "config");
             Directory.CreateDirectory(config);
             File.WriteAllText(Path.Combine(config, "local.valheim.worldcache.cfg"), "[General]\nLimitMB = 777\n");
-            new TestGame(dir);
+            new TestGame("--dir " + dir);
             string file = File.ReadAllText(Path.Combine(config, "welvotra.worldcache.cfg"));
             foreach (string key in Settings) Assert.Contains("\n" + key + " = ", file);
             Assert.Contains("LimitMB = 777", file);

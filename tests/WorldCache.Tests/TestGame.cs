@@ -20,16 +20,17 @@ namespace WorldCache.Tests
 
         internal static string NewDir() => Directory.CreateTempSubdirectory("wc-test-").FullName;
 
-        /// <summary>The game started with the plug-in and the plugins of these assemblies.</summary>
-        internal TestGame(string dir = null, params System.Reflection.Assembly[] more)
+        /// <summary>The game started with these options (a new DIR unless they name one), the plug-in and
+        /// the plugins of these assemblies.</summary>
+        internal TestGame(string options = "", params System.Reflection.Assembly[] more)
         {
-            Dir = dir ?? NewDir();
             // the test itself holds a pool thread: the plug-in's background checks get threads of their own
             System.Threading.ThreadPool.SetMinThreads(16, 16);
             Console.SetOut(TextWriter.Synchronized(new StringWriter(output)));
-            GameOptions options = GameOptions.Parse(new[] { "--dir", Dir });
-            Paths.SetGameRoot(options.Dir);
-            Host = new GameHost(options);
+            GameOptions parsed = GameOptions.Parse((options.Contains("--dir") ? options : options + " --dir " + NewDir()).Split(' ', StringSplitOptions.RemoveEmptyEntries));
+            Dir = parsed.Dir;
+            Paths.SetGameRoot(parsed.Dir);
+            Host = new GameHost(parsed);
             Chainloader.Start(new[] { typeof(Plugin).Assembly }.Concat(more).ToArray());
         }
 
