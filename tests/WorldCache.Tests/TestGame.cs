@@ -46,6 +46,20 @@ namespace WorldCache.Tests
 
         internal string Save => Path.Combine(Dir, "save", "worldcache");
 
+        /// <summary>tests/SampleMod built as this version: its DLL, to go into DIR/BepInEx/plugins.</summary>
+        internal static string SampleMod(string version)
+        {
+            string project = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../SampleMod"));
+            using (Process build = Process.Start(new ProcessStartInfo("dotnet", $"build \"{project}\" -c Release -nologo -v q -p:ModVersion={version}") { RedirectStandardOutput = true }))
+            {
+                build.StandardOutput.ReadToEnd();
+                build.WaitForExit();
+            }
+            string dll = Path.Combine(NewDir(), "SampleMod.dll");
+            File.Copy(Path.Combine(project, "bin/Release/net10.0/SampleMod.dll"), dll);
+            return dll;
+        }
+
         /// <summary>The example started as a process with these options, the commands on its input.</summary>
         internal static string Example(string options, params string[] commands)
         {
