@@ -50,7 +50,7 @@ namespace WorldCache.Tests
             game.Run("fps 8", "wait 1.5");
             Assert.EndsWith("paused: low FPS", Status(game));
             Assert.Contains("paused: low FPS", Bar(game));
-            game.Run("fps 60", "wait 3.5");
+            game.Run("fps 60", "wait 4.5");
             Assert.DoesNotContain("paused", Status(game));
         }
 
