@@ -68,7 +68,6 @@ public class UnifiedPopup : MonoBehaviour
     private static UnifiedPopup instance;
     private TMP_Text buttonLeftText, buttonRightText, buttonCenterText;
     private readonly List<PopupBase> stack = new List<PopupBase>();
-    string headerShown, textShown;
 
     void Awake()
     {
@@ -127,18 +126,13 @@ public class UnifiedPopup : MonoBehaviour
     string Describe()
     {
         PopupBase top = Top;
-        headerShown = top.Header;
-        textShown = top.Text;
         string buttons = string.Join(", ", top.Buttons.Keys.Select(side => side + " \"" + LabelOf(side).text + "\""));
-        return $"popup \"{headerShown}\": {textShown.Replace("\n", " ").Trim()} [{buttons}]";
+        return $"popup \"{top.Header}\": {top.Text.Replace("\n", " ").Trim()} [{buttons}]";
     }
 
+    /// <summary>A task popup's texts are read again whenever shown; it closes itself once the task is finished.</summary>
     void Update()
     {
-        if (!(Top is CancelableTaskPopup task)) return;
-        // the texts are read again each frame; the popup closes itself once the task is finished
-        if (task.Finished.Get()) { Pop(); return; }
-        string header = task.Header, text = task.Text;
-        if (header != headerShown || text != textShown) { headerShown = header; textShown = text; }
+        if (Top is CancelableTaskPopup task && task.Finished.Get()) Pop();
     }
 }
