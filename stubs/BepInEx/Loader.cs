@@ -46,7 +46,6 @@ namespace BepInEx
     {
         public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
-        public string Location { get; internal set; }
     }
 
     public static class Paths
@@ -88,7 +87,7 @@ namespace BepInEx.Bootstrap
                 {
                     BepInPlugin meta = BaseUnityPlugin.MetadataOf(type);
                     if (meta == null || PluginInfos.ContainsKey(meta.GUID)) continue;
-                    var info = new PluginInfo { Metadata = meta, Location = assembly.Location };
+                    var info = new PluginInfo { Metadata = meta };
                     PluginInfos[meta.GUID] = info;
                     found.Add((type, info));
                 }
@@ -121,7 +120,6 @@ namespace BepInEx.Logging
 
         public void LogInfo(object data) => Write("Info", data);
         public void LogWarning(object data) => Write("Warning", data);
-        public void LogError(object data) => Write("Error", data);
 
         void Write(string level, object data)
         {

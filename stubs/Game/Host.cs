@@ -41,7 +41,6 @@ public sealed class GameHost
 {
     public static GameHost Current { get; private set; }
     public GameOptions Options { get; }
-    public bool InWorld => session != null;
 
     readonly Terminal terminal;
     readonly Hud hud;
@@ -89,7 +88,7 @@ public sealed class GameHost
             {
                 case "quit": Quit(); return;
                 case "wait": Engine.Run(Number(w[1]), AfterFrame); return;
-                case "world": EnterWorld(World.Create(w[1], int.Parse(w[2], CultureInfo.InvariantCulture)), false); break;
+                case "world": EnterWorld(World.Create(w[1], int.Parse(w[2], CultureInfo.InvariantCulture))); break;
                 case "leave": LeaveWorld(); break;
                 case "goto": Goto(new Vector3(Number(w[1]), 0f, Number(w[2]))); break;
                 case "pin": Minimap.instance.AddPin(Enum.Parse<Minimap.PinType>(w[1], true), new Vector3(Number(w[2]), 0f, Number(w[3]))); break;
@@ -131,7 +130,7 @@ public sealed class GameHost
     void AfterFrame()
     {
         World joined = network?.TakeJoinedWorld();
-        if (joined != null) EnterWorld(joined, true);
+        if (joined != null) EnterWorld(joined);
     }
 
     static void Mouse(string kind, float x, float y)
@@ -158,7 +157,7 @@ public sealed class GameHost
 
     /// <summary>The world's objects, the generator, loading frames until the zones around the spawn
     /// point are ready, the map, then the player.</summary>
-    void EnterWorld(World world, bool joined)
+    void EnterWorld(World world)
     {
         // The same world again: the session is made anew, the generator only started again.
         if (session != null) LeaveWorld(!(world.m_uid == ZNet.World?.m_uid && world.m_seed == ZNet.World?.m_seed));

@@ -26,18 +26,13 @@ public class ZPackage
     }
 
     public void Write(int value) => writer.Write(value);
-    public void Write(long value) => writer.Write(value);
-    public void Write(string value) => writer.Write(value);
     public void Write(Vector3 value) { writer.Write(value.x); writer.Write(value.y); writer.Write(value.z); }
     public void Write(byte[] value) { writer.Write(value.Length); writer.Write(value); }
     public int ReadInt() => reader.ReadInt32();
-    public long ReadLong() => reader.ReadInt64();
-    public string ReadString() => reader.ReadString();
     public Vector3 ReadVector3() => new Vector3(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
     public byte[] ReadByteArray() => reader.ReadBytes(reader.ReadInt32());
     public int Size() => (int)stream.Length;
     public int GetPos() => (int)stream.Position;
-    public void SetPos(int pos) => stream.Position = pos;
     public byte[] GetArray() => stream.ToArray();
 }
 
@@ -147,8 +142,6 @@ public class ZRoutedRpc
         switch (value)
         {
             case int i: package.Write(i); break;
-            case long l: package.Write(l); break;
-            case string s: package.Write(s); break;
             case ZPackage p: package.Write(p.GetArray()); break;
             default: throw new ArgumentException("not carried: " + value?.GetType().Name);
         }
@@ -157,8 +150,6 @@ public class ZRoutedRpc
     static object Read(ZPackage package, Type type)
     {
         if (type == typeof(int)) return package.ReadInt();
-        if (type == typeof(long)) return package.ReadLong();
-        if (type == typeof(string)) return package.ReadString();
         if (type == typeof(ZPackage)) return new ZPackage(package.ReadByteArray());
         throw new ArgumentException("not carried: " + type.Name);
     }

@@ -14,7 +14,6 @@ namespace UnityEngine
     {
         public static float unscaledTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
-        public static float time => unscaledTime;
         public static float deltaTime => unscaledDeltaTime;
         public static int frameCount { get; internal set; }
     }
