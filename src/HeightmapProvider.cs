@@ -168,7 +168,7 @@ namespace WorldCache
         private static bool Offer(HeightmapBuilder builder, Vector3 center, int width, float scale, bool distantLod, WorldGenerator worldGen)
         {
             // The first zone request gives the zone width and scale used for zone keys.
-            if (!distantLod && !ZonesUsed) { ZonesUsed = true; zoneWidth = width; zoneScale = scale; }
+            if (!distantLod && !ZonesUsed) { zoneWidth = width; zoneScale = scale; ZonesUsed = true; }
             // The zone width and scale above are taken even when caching is off, so KeysNear still
             // gets them.
             if (!Usable(worldGen) || Stage.State != StageState.Ready) return false;

@@ -243,7 +243,10 @@ namespace WorldCache
         {
             genParts = WorldKey.Generation();
             string sig = WorldKey.Signature(worldParts, genParts);
-            if (sig == generatorSignature) return false;
+            // An unchanged signature is skipped unless the generation is now final and the stored
+            // one still differs: a change seen before the spawn is stored, logged and counted as a
+            // change then.
+            if (sig == generatorSignature && !(final && meta.TryGetValue("stage:" + Generator, out string kept) && kept != sig)) return false;
             // Generation parts override world parts with the same key.
             var all = new SortedDictionary<string, string>(worldParts, StringComparer.Ordinal);
             foreach (KeyValuePair<string, string> p in genParts) all[p.Key] = p.Value;

@@ -124,7 +124,7 @@ namespace WorldCache
 			}
 			catch (FileNotFoundException) { return null; }
 			catch (DirectoryNotFoundException) { return null; }
-			catch (IOException ex) { Plugin.Debug("read " + rel + ": " + ex.Message); return null; }
+			catch (IOException ex) when (!(ex is EndOfStreamException)) { Plugin.Debug("read " + rel + ": " + ex.Message); return null; }
 			catch (Exception ex) when (ex is InvalidDataException || ex is EndOfStreamException || ex is ArgumentException)
 			{
 				Plugin.Warn("damaged cache entry " + rel + " (" + ex.Message + "), dropped");
@@ -133,7 +133,9 @@ namespace WorldCache
 			}
 			if (raw == null) return null;
 			// Updates LastUse so that eviction removes the entries unused the longest first.
-			index.GetOrAdd(rel, _ => new Entry { Size = SafeLength(path) }).LastUse = DateTime.UtcNow.Ticks;
+			// An entry the writer took out meanwhile is not added back.
+			Entry used;
+			if (index.TryGetValue(rel, out used)) used.LastUse = DateTime.UtcNow.Ticks;
 			dirty = true;
 			return raw;
 		}
@@ -206,11 +208,12 @@ namespace WorldCache
 			if (stopping || raw == null) return;
 			var rel = Rel(stage, key);
 			var p = new Pending { Key = key, Revision = revision ?? "", Raw = raw, Flags = flags };
-			Pending old;
+			Pending old = null;
 			// pendingBytes counts only the latest snapshot per key, so the replaced one is
-			// subtracted.
-			if (pending.TryGetValue(rel, out old)) Interlocked.Add(ref pendingBytes, -old.Raw.Length);
-			pending[rel] = p;
+			// subtracted. The swap is atomic, so a snapshot the writer removes meanwhile is not
+			// subtracted twice.
+			pending.AddOrUpdate(rel, _ => { old = null; return p; }, (_, o) => { old = o; return p; });
+			if (old != null) Interlocked.Add(ref pendingBytes, -old.Raw.Length);
 			Interlocked.Add(ref pendingBytes, raw.Length);
 			// Every Save queues a write. The ones overtaken by a newer snapshot return without
 			// writing.
@@ -236,7 +239,7 @@ namespace WorldCache
 			}
 			Enqueue(() =>
 			{
-				foreach (var k in index.Keys.Where(k => k.StartsWith(prefix, StringComparison.Ordinal)).ToList()) Forget(k);
+				foreach (var k in index.Keys.Where(k => k.StartsWith(prefix, StringComparison.Ordinal)).ToList()) Delete(k);
 				TryDeleteFolder(Path.Combine(Root, Folder(stage)));
 				dirty = true;
 			});
@@ -252,9 +255,9 @@ namespace WorldCache
 			}
 			Enqueue(() =>
 			{
-				foreach (var k in index.Keys.ToList()) Forget(k);
+				foreach (var k in index.Keys.ToList()) Delete(k);
 				// Only subfolders are deleted. The index, the lock and meta.txt in Root stay, and
-				// the index is rewritten empty.
+				// the index is rewritten without the deleted entries.
 				foreach (var dir in SafeDirectories(Root)) TryDeleteFolder(dir);
 				dirty = true;
 				SaveIndex();
@@ -319,9 +322,11 @@ namespace WorldCache
 
 		private void Delete(string rel)
 		{
-			Forget(rel);
 			try { File.Delete(Full(rel)); }
-			catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException) { }
+			catch (DirectoryNotFoundException) { }
+			// A file that stays on the disk stays in the index and in the total.
+			catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException) { Plugin.Warn("not deleted " + rel + ": " + ex.Message); return; }
+			Forget(rel);
 			dirty = true;
 		}
 

@@ -57,7 +57,7 @@ namespace WorldCache
         private static long itemsDone;
         private static int areaCursor;
         /// <summary>
-        /// Counts threads that are generating a piece or expanding an area. A worker may finish the
+        /// Counts threads that are taking or generating a piece or expanding an area. A worker may finish the
         /// run only when this is zero and the queue is empty, because otherwise pieces may still be
         /// on their way into the queue.
         /// </summary>
@@ -359,8 +359,12 @@ namespace WorldCache
                     // Back-pressure: waits while more than 16 MiB is still waiting to be written.
                     if (store.PendingBytes > 16L << 20) { Thread.Sleep(50); continue; }
 
+                    // Raised before the dequeue, so a worker that takes the last piece is busy before
+                    // the queue shows empty.
+                    Interlocked.Increment(ref busy);
                     if (!items.TryDequeue(out KeyValuePair<Stage, string> item))
                     {
+                        Interlocked.Decrement(ref busy);
                         // Another thread is still walking the map: its pieces may not be in the queue yet.
                         if (!Expand(id))
                         {
@@ -374,8 +378,7 @@ namespace WorldCache
                     Stage stage = item.Key;
                     // The stage may have changed state since the key was queued. Another thread,
                     // or an overlapping area, may already have stored this key.
-                    if (stage.State != StageState.Ready || Stages.Has(stage.Id, item.Value)) continue;
-                    Interlocked.Increment(ref busy);
+                    if (stage.State != StageState.Ready || Stages.Has(stage.Id, item.Value)) { Interlocked.Decrement(ref busy); continue; }
                     try
                     {
                         byte[] data = stage.Generate(item.Value);
@@ -414,8 +417,10 @@ namespace WorldCache
                 // thread.
                 area = areas[areaCursor++];
                 phase = area.Phase;
+                // Raised before the gate opens, so no worker sees the areas used up and nobody busy
+                // while this one is still to queue its pieces.
+                Interlocked.Increment(ref busy);
             }
-            Interlocked.Increment(ref busy);
             try
             {
                 foreach (Stage stage in Stages.All())
