@@ -140,8 +140,6 @@ namespace WorldCache
 			return raw;
 		}
 
-		private static long SafeLength(string path) { try { return new FileInfo(path).Length; } catch { return 0; } }
-
 		/// <summary>Written or waiting to be written.</summary>
 		internal bool Has(string stage, string key)
 		{
