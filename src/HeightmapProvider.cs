@@ -54,9 +54,9 @@ namespace WorldCache
             Stage = new Stage
             {
                 Id = Id,
-                Owner = "welvotra.worldcache",
+                Owner = Plugin.Guid,
                 Version = 1,
-                Flags = 1,
+                Flags = Codec.Shuffle4,
                 Title = Plugin.P("Высоты и биомы зон (игра)", "Zone heights and biomes (game)"),
                 Parts = () => Plugin.AllModsInKey.Value ? WorldKey.Mods() : new System.Collections.Generic.SortedDictionary<string, string>(),
                 CanVerify = () => ZonesUsed && WorldGenerator.instance != null,

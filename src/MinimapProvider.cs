@@ -38,7 +38,7 @@ namespace WorldCache
             Stage = new Stage
             {
                 Id = Id,
-                Owner = "welvotra.worldcache",
+                Owner = Plugin.Guid,
                 Version = 1,
                 Flags = StageFlags.ServerWritable,
                 Title = Plugin.P("Карта мира (клиент сервера)", "World map (server client)"),

@@ -14,7 +14,7 @@ namespace WorldCache
 	{
 		private static string baseFolder;
 
-		private const int IndexMagic = 826884951;
+		private const int IndexMagic = 0x31494357; // "WCI1"
 
 		/// <summary>
 		/// Size is the encoded length on disk, and LastUse is in UTC ticks.
