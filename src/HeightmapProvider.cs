@@ -58,7 +58,7 @@ namespace WorldCache
                 Version = 1,
                 Flags = Codec.Shuffle4,
                 Title = Plugin.P("Высоты и биомы зон (игра)", "Zone heights and biomes (game)"),
-                Parts = () => Plugin.AllModsInKey.Value ? WorldKey.Mods() : new System.Collections.Generic.SortedDictionary<string, string>(),
+                Parts = () => Plugin.AllModsInKey.Value ? WorldKey.Mods() : new SortedDictionary<string, string>(),
                 CanVerify = () => ZonesUsed && WorldGenerator.instance != null,
                 Generate = GenerateKey,
                 KeysNear = KeysNear,

@@ -235,9 +235,9 @@ namespace WorldCache
                 // came.
                 ZRoutedRpc.instance.Register<int>(SentRpc, (sender, count) =>
                 {
-                    Invite.Status = Plugin.T($"Приглашение разослано: {count} мест.", $"Invitation sent: {count} places.");
-                    Invite.requestedAt = -1f;
-                    Plugin.Message(Invite.Status);
+                    Status = Plugin.T($"Приглашение разослано: {count} мест.", $"Invitation sent: {count} places.");
+                    requestedAt = -1f;
+                    Plugin.Message(Status);
                 });
             }
         }

@@ -154,7 +154,7 @@ namespace WorldCache
             // take over the old settings file once, so nothing already set has to be re-typed
             try
             {
-                string old = System.IO.Path.Combine(BepInEx.Paths.ConfigPath, "local.valheim.worldcache.cfg");
+                string old = System.IO.Path.Combine(Paths.ConfigPath, "local.valheim.worldcache.cfg");
                 // The copy happens only once: when the old file exists and no file of the current
                 // name does yet.
                 if (!System.IO.File.Exists(old) || System.IO.File.Exists(Config.ConfigFilePath)) return;
@@ -178,9 +178,9 @@ namespace WorldCache
             // Only a number that parses, is not negative and differs from the current one is
             // stored. Text that doesn't parse leaves the value as it was. The field shows whole
             // pixels.
-            if (float.TryParse(GUILayout.TextField(pos.Value.ToString("0", System.Globalization.CultureInfo.InvariantCulture),
-                    GUILayout.Width(80)), System.Globalization.NumberStyles.Float,
-                    System.Globalization.CultureInfo.InvariantCulture, out float value) && value >= 0f && value != pos.Value)
+            if (float.TryParse(GUILayout.TextField(pos.Value.ToString("0", CultureInfo.InvariantCulture),
+                    GUILayout.Width(80)), NumberStyles.Float,
+                    CultureInfo.InvariantCulture, out float value) && value >= 0f && value != pos.Value)
                 pos.Value = value;
 
             // This drawer belongs to X alone, yet the button resets both X and Y.
@@ -287,21 +287,20 @@ namespace WorldCache
             {
                 new Terminal.ConsoleCommand("worldcache", "status | prepare [smart|around|world] [MB] | stop | clear [all] | invite - кэш мира", args =>
                 {
-                    Terminal.ConsoleEventArgs a = args;
                     // Writes to the console when there is one and returns the text for reuse.
-                    string ml(string s) { a.Context?.AddString(s); return s; }
+                    string ml(string s) { args.Context?.AddString(s); return s; }
                     // With no word after the command, or a word it doesn't know, the status is
                     // shown.
-                    string sub = a.Args.Length > 1 ? a.Args[1].ToLowerInvariant() : "status";
+                    string sub = args.Args.Length > 1 ? args.Args[1].ToLowerInvariant() : "status";
 
                     switch (sub)
                     {
                         case "prepare":
                             {
                                 var mode = PrepareModeSetting.Value;
-                                if (a.Args.Length > 2)
+                                if (args.Args.Length > 2)
                                 {
-                                    string m = a.Args[2].ToLowerInvariant();
+                                    string m = args.Args[2].ToLowerInvariant();
                                     // Anything starting with "around" selects AroundMe, and
                                     // "world" or "whole" selects WholeWorld. Any other word falls
                                     // back to Smart.
@@ -311,7 +310,7 @@ namespace WorldCache
                                 // The MB figure is optional. Without it, or when it doesn't parse,
                                 // the configured volume is used. Shifting by 20 turns MB into
                                 // bytes: 1024 gives 1073741824.
-                                long mb = a.Args.Length > 3 && long.TryParse(a.Args[3], out var v) ? v : VolumeChoice();
+                                long mb = args.Args.Length > 3 && long.TryParse(args.Args[3], out var v) ? v : VolumeChoice();
                                 ml(Prepare.Start(mode, mb << 20, null, false) ? $"WorldCache: подготовка {Prepare.ModeName(mode)}, {mb} МБ" : "WorldCache: не начато");
                                 break;
                             }
@@ -321,7 +320,7 @@ namespace WorldCache
                             break;
                         case "clear":
                             // Only an exact, lower-case "all" also clears other worlds.
-                            ClearCache(a.Args.Length > 2 && a.Args[2] == "all", ml);
+                            ClearCache(args.Args.Length > 2 && args.Args[2] == "all", ml);
                             break;
                         case "invite":
                             Invite.Send();
@@ -365,7 +364,7 @@ namespace WorldCache
         /// <summary>
         /// This is lazy: the store is read when enumeration begins, not when the method is called.
         /// </summary>
-        internal static System.Collections.Generic.IEnumerable<string> StatusLines()
+        internal static IEnumerable<string> StatusLines()
         {
             var store = Stages.Store;
             yield return $"WorldCache {Version}: " + (Enabled.Value ? T("вкл", "on") : T("выкл", "off"))
@@ -445,6 +444,6 @@ namespace WorldCache
     /// </summary>
     internal sealed class ConfigurationManagerAttributes
     {
-        public System.Action<ConfigEntryBase> CustomDrawer;
+        public Action<ConfigEntryBase> CustomDrawer;
     }
 }

@@ -14,11 +14,11 @@ internal sealed class Stage
   /// Deps starts empty rather than null.
   /// </summary>
   internal string[] Deps = new string[0];
-  internal System.Func<float, float, float, float, string[]> KeysNear;
-  internal System.Func<string, byte[]> Generate;
-  internal System.Func<string, byte[], bool?> Verify;
-  internal System.Func<bool> CanVerify;
-  internal System.Func<SortedDictionary<string, string>> Parts;
+  internal Func<float, float, float, float, string[]> KeysNear;
+  internal Func<string, byte[]> Generate;
+  internal Func<string, byte[], bool?> Verify;
+  internal Func<bool> CanVerify;
+  internal Func<SortedDictionary<string, string>> Parts;
   internal bool Builtin;
   internal bool WorldScoped;
   internal int Flags;

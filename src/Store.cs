@@ -88,7 +88,7 @@ namespace WorldCache
 			Directory.CreateDirectory(Root);
 			try { LoadIndex(); }
 			catch (Exception ex) { Plugin.Warn("index: " + ex.Message); }
-			writer = new Thread(Run) { Name = "WorldCache writer", IsBackground = true, Priority = System.Threading.ThreadPriority.BelowNormal };
+			writer = new Thread(Run) { Name = "WorldCache writer", IsBackground = true, Priority = ThreadPriority.BelowNormal };
 			writer.Start();
 		}
 

@@ -7,7 +7,6 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using HarmonyLib;
-using WorldCache;
 
 namespace WorldCache;
 
@@ -19,7 +18,7 @@ internal static class WorldKey
     /// <param name="world">    The world.</param>
     /// <returns>
     ///     The seed, uid, versions and starting keys of the world.</returns>
-    internal static SortedDictionary<string, string> World(global::World world) => new SortedDictionary<string, string>(StringComparer.Ordinal)
+    internal static SortedDictionary<string, string> World(World world) => new SortedDictionary<string, string>(StringComparer.Ordinal)
     {
 	    ["world:seed"] = world.m_seed.ToString(CultureInfo.InvariantCulture),
 	    ["world:seedName"] = world.m_seedName ?? "",
@@ -47,11 +46,11 @@ internal static class WorldKey
 	    string name = m.Name;
 	    if (name.StartsWith("RPC_", StringComparison.Ordinal) || name.IndexOf("GlobalKey", StringComparison.Ordinal) >= 0)
 		    return false;
-	    if (m.DeclaringType == typeof(global::WorldGenerator) || m.DeclaringType == typeof(global::HeightmapBuilder))
+	    if (m.DeclaringType == typeof(WorldGenerator) || m.DeclaringType == typeof(HeightmapBuilder))
 		    return true;
 	    // From Heightmap only Generate counts; from ZoneSystem only SpawnZone, the Generate* and
 	    // Place* methods and the three ground queries.
-	    if (m.DeclaringType == typeof(global::Heightmap)) return name == "Generate";
+	    if (m.DeclaringType == typeof(Heightmap)) return name == "Generate";
 	    return m.DeclaringType == typeof(ZoneSystem) && (name == "SpawnZone" || name.StartsWith("Generate", StringComparison.Ordinal) ||
 	                                                     name.StartsWith("Place", StringComparison.Ordinal) || name == "GetGroundHeight" || name == "GetSolidHeight" ||
 	                                                     name == "GetGroundData");

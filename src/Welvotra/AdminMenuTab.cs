@@ -185,11 +185,10 @@ public static class AdminMenuTab
             GUILayout.Label(T("Лимит места", "Disk limit"), label, GUILayout.Width(Px(160f)));
             foreach (int limit in Plugin.Limits)
             {
-                int v = limit;
                 // Below 1024 the size shows in MB, else in GB with one decimal: 1536 shows as 1.5
                 // GB, with the current culture's decimal sign.
-                if (GUILayout.Button(Size(v), Plugin.LimitMegabytes.Value == v ? on : button,
-                        GUILayout.Width(Px(70f)))) Later(() => Plugin.LimitMegabytes.Value = v);
+                if (GUILayout.Button(Size(limit), Plugin.LimitMegabytes.Value == limit ? on : button,
+                        GUILayout.Width(Px(70f)))) Later(() => Plugin.LimitMegabytes.Value = limit);
             }
             GUILayout.EndHorizontal();
             Hint(T("Кэши всех миров вместе. Сверх - удаляется давно не нужное.",
@@ -244,9 +243,8 @@ public static class AdminMenuTab
             GUILayout.Label(T("Объём", "Volume"), label, GUILayout.Width(Px(160f)));
             foreach (int v in Plugin.Volumes)
             {
-                int v1 = v;
-                if (GUILayout.Button(Size(v), Plugin.VolumeMegabytes.Value == v1 ? on : button,
-                        GUILayout.Width(Px(70f)))) Later(() => Plugin.VolumeMegabytes.Value = v1);
+                if (GUILayout.Button(Size(v), Plugin.VolumeMegabytes.Value == v ? on : button,
+                        GUILayout.Width(Px(70f)))) Later(() => Plugin.VolumeMegabytes.Value = v);
             }
             // The custom button shows at least 100 MB, e.g. a custom value of 50 reads "100 MB"; a
             // volume of 0 or less marks it as chosen.
