@@ -194,10 +194,10 @@ namespace WorldCache
                 {
                     return false;
                 }
-                Color32 pixelC = PixelColor(map, biome);
+                Color32 color = PixelColor(map, biome);
                 int at = 4 + cells * 4 + index * 4;
                 // Alpha is not compared.
-                if (pixelC.r != raw[at] || pixelC.g != raw[at + 1] || pixelC.b != raw[at + 2])
+                if (color.r != raw[at] || color.g != raw[at + 1] || color.b != raw[at + 2])
                 {
                     return false;
                 }

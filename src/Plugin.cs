@@ -288,7 +288,7 @@ namespace WorldCache
                 new Terminal.ConsoleCommand("worldcache", "status | prepare [smart|around|world] [MB] | stop | clear [all] | invite - кэш мира", args =>
                 {
                     // Writes to the console when there is one and returns the text for reuse.
-                    string ml(string s) { args.Context?.AddString(s); return s; }
+                    string reply(string s) { args.Context?.AddString(s); return s; }
                     // With no word after the command, or a word it doesn't know, the status is
                     // shown.
                     string sub = args.Args.Length > 1 ? args.Args[1].ToLowerInvariant() : "status";
@@ -311,23 +311,23 @@ namespace WorldCache
                                 // the configured volume is used. Shifting by 20 turns MB into
                                 // bytes: 1024 gives 1073741824.
                                 long mb = args.Args.Length > 3 && long.TryParse(args.Args[3], out var v) ? v : VolumeChoice();
-                                ml(Prepare.Start(mode, mb << 20, null, false) ? $"WorldCache: подготовка {Prepare.ModeName(mode)}, {mb} МБ" : "WorldCache: не начато");
+                                reply(Prepare.Start(mode, mb << 20, null, false) ? $"WorldCache: подготовка {Prepare.ModeName(mode)}, {mb} МБ" : "WorldCache: не начато");
                                 break;
                             }
                         case "stop":
                             Prepare.Stop(true);
-                            ml("WorldCache: остановлено");
+                            reply("WorldCache: остановлено");
                             break;
                         case "clear":
                             // Only an exact, lower-case "all" also clears other worlds.
-                            ClearCache(args.Args.Length > 2 && args.Args[2] == "all", ml);
+                            ClearCache(args.Args.Length > 2 && args.Args[2] == "all", reply);
                             break;
                         case "invite":
                             Invite.Send();
-                            ml("WorldCache: приглашение…");
+                            reply("WorldCache: приглашение…");
                             break;
                         default:
-                            foreach (string line in StatusLines()) ml(line);
+                            foreach (string line in StatusLines()) reply(line);
                             break;
                     }
                 });

@@ -79,8 +79,8 @@ internal static class SettingsMenu
     Buttons(Plugin.T("Очистить кэш", "Clear the cache"),
       Plugin.T("Удаляет кэш. Из сохранения ничего не теряется: места просто будут сгенерированы заново.",
         "Deletes the cache. Nothing of the save is lost: places are simply generated again."),
-      new Button2(Plugin.T("Этот мир", "This world"), () => Plugin.ClearCache(false, Report), () => Stages.Open),
-      new Button2(Plugin.T("Все миры", "All worlds"), () => Plugin.ClearCache(true, Report), null));
+      new ActionButton(Plugin.T("Этот мир", "This world"), () => Plugin.ClearCache(false, Report), () => Stages.Open),
+      new ActionButton(Plugin.T("Все миры", "All worlds"), () => Plugin.ClearCache(true, Report), null));
     Stepper(Plugin.T("Подготовка: режим", "Preparing: mode"),
       Plugin.T("«Умно» - вокруг вас, базы и порталы, открытое на карте, алтари и найденные места, потом остальное по расстоянию. «Вокруг меня» - кольцами от вас. «Весь мир» - до лимита места.",
         "Smart: around you, bases and portals, what the map shows explored, altars and found places, then the rest by distance. Around me: rings from you. Whole world: up to the disk limit."),
@@ -101,7 +101,7 @@ internal static class SettingsMenu
     Buttons(Plugin.T("Подготовить мир", "Prepare the world"),
       Plugin.T("Заранее генерирует данные мест (без объектов мира) в фоне малыми порциями; пауза при низком FPS, в бою и при загрузке. Вверху экрана - полоска. Продолжает при следующем входе, пока не готово или не остановлено.",
         "Generates the places' data ahead (no objects of the world) in the background in small portions; pauses on low FPS, in combat and while loading. A bar at the top of the screen. Carries on at the next visit until done or stopped."),
-      new Button2(() => Prepare.Running ? Plugin.T("Остановить", "Stop") : Plugin.T("Подготовить", "Prepare"), () => {
+      new ActionButton(() => Prepare.Running ? Plugin.T("Остановить", "Stop") : Plugin.T("Подготовить", "Prepare"), () => {
         if (Prepare.Running) Prepare.Stop(true);
         else Prepare.Start(Plugin.PrepareModeSetting.Value, Plugin.VolumeChoice() << 20, null, false);
       }, () => Stages.Open && Player.m_localPlayer != null));
@@ -317,7 +317,7 @@ internal static class SettingsMenu
 
   // An action row carrying buttons instead of the value control: each button drives its
   // action and refreshes the usage.
-  static void Buttons(string label, string tip, params Button2[] buttons)
+  static void Buttons(string label, string tip, params ActionButton[] buttons)
   {
     var row = StepperBase(label, tip);
     // Hiding the value control leaves the row's width to the buttons.
@@ -381,20 +381,20 @@ internal static class SettingsMenu
   /// One action button. Its label is either fixed or re-read on refresh, and a null Enabled keeps
   /// it clickable.
   /// </summary>
-  sealed class Button2
+  sealed class ActionButton
   {
     internal Func<string> Label;
     internal Action Click;
     internal Func<bool> Enabled;
 
-    internal Button2(string label, Action click, Func<bool> enabled)
+    internal ActionButton(string label, Action click, Func<bool> enabled)
     {
       Label = () => label;
       Click = click;
       Enabled = enabled;
     }
 
-    internal Button2(Func<string> label, Action click, Func<bool> enabled)
+    internal ActionButton(Func<string> label, Action click, Func<bool> enabled)
     {
       Label = label;
       Click = click;

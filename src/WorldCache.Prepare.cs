@@ -301,12 +301,12 @@ namespace WorldCache
             if (map == null || MapPointToWorld == null) return list;
             BitArray bits = ExploredBits(map);
             int size = TextureSize(map);
-            float ps = PixelSize(map);
+            float pixelSize = PixelSize(map);
             if (bits == null || size <= 0) return list;
             // One sample every step pixels, so each sample stands for about 256 world units. With
             // a pixel size of 12, step is 21 and a cell is 252 units.
-            int step = Mathf.Max(1, Mathf.RoundToInt(256f / Mathf.Max(1f, ps)));
-            exploredCell = step * ps;
+            int step = Mathf.Max(1, Mathf.RoundToInt(256f / Mathf.Max(1f, pixelSize)));
+            exploredCell = step * pixelSize;
             // Starting at step/2 takes the middle of each block. The +0.5 moves to the pixel
             // centre before normalising to 0..1.
             for (int y = step / 2; y < size; y += step)

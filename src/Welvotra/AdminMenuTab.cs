@@ -75,7 +75,7 @@ public static class AdminMenuTab
     /// <param name="name">         The style's name.</param>
     /// <param name="otherwise">    The game's own. </param>
     /// <returns>   A GUIStyle.     </returns>
-    private static GUIStyle S(string name, GUIStyle otherwise)
+    private static GUIStyle Style(string name, GUIStyle otherwise)
     {
         // Cached by name only, the fallback too, so the first style found for a name is used for
         // the rest of the session.
@@ -157,16 +157,16 @@ public static class AdminMenuTab
     /// <param name="width">    The width.  </param>
     public static void DrawTab(float width)
     {
-        // Must run before the first S call, or S would cache the skin fallbacks for good.
+        // Must run before the first Style call, or Style would cache the skin fallbacks for good.
         Look();
         Stats();
-        GUIStyle label = S("Label", GUI.skin.label);
-        GUIStyle dim = S("Dim", GUI.skin.label);
-        GUIStyle value = S("Value", GUI.skin.label);
-        GUIStyle warn = S("Warn", GUI.skin.label);
-        GUIStyle button = S("Button", GUI.skin.button);
-        GUIStyle on = S("ButtonOn", GUI.skin.button);
-        GUIStyle danger = S("Danger", GUI.skin.button);
+        GUIStyle label = Style("Label", GUI.skin.label);
+        GUIStyle dim = Style("Dim", GUI.skin.label);
+        GUIStyle value = Style("Value", GUI.skin.label);
+        GUIStyle warn = Style("Warn", GUI.skin.label);
+        GUIStyle button = Style("Button", GUI.skin.button);
+        GUIStyle on = Style("ButtonOn", GUI.skin.button);
+        GUIStyle danger = Style("Danger", GUI.skin.button);
         GUILayout.Label(T("Кэш генерации мира на этом компьютере: места читаются с диска вместо новой генерации. " +
                           "Сохранение мира не меняется, кэш можно удалить в любой момент.",
             "The world's generation kept on this computer: places are read from the disk instead of " +
