@@ -10,7 +10,7 @@ using System.Threading;
 
 namespace WorldCache
 {
-    // De stages, het controlegetal per stage, en de per-wereld-sleutel.
+    // The stages, the signature of each stage, and the key of each world.
     internal static class Stages
     {
         private static readonly object gate = new object();
@@ -18,7 +18,7 @@ namespace WorldCache
         // id → stage
         private static readonly Dictionary<string, Stage> stages = new Dictionary<string, Stage>(StringComparer.Ordinal);
 
-        // De stages die wachten op een vrij moment voor hun steekproef.
+        // The stages waiting for a moment when their spot check can run.
         private static readonly List<Stage> deferred = new List<Stage>();
 
         private static readonly Random random = new Random();
@@ -30,18 +30,18 @@ namespace WorldCache
         /// Holds "stage:&lt;id&gt;" → key, "parts:&lt;id&gt;" for built-in stages and the
         /// generator, and "info:&lt;id&gt;" for mod stages.
         /// </summary>
-        private static Dictionary<string, string> meta;                     // wat in deze map staat
+        private static Dictionary<string, string> meta;                     // what this folder's meta.txt holds
 
-        // De per-wereld-delen van deze wereld (WorldKey.World).
+        // This world's own parts of the key (WorldKey.World).
         private static SortedDictionary<string, string> worldParts;
 
-        // De wereldgeneratie-delen; samen met worldParts maken ze de generatorsignatuur.
+        // The world generation's parts; with worldParts they make the generator signature.
         private static SortedDictionary<string, string> genParts;
         private static string generatorSignature;
 
         private static readonly Stopwatch opened = new Stopwatch();
 
-        // De mods die ooit een stage registreerden (registrants.txt).
+        // The mods that ever registered a stage (registrants.txt).
         private static HashSet<string> registrants;
 
         internal static Store Store { get { return store; } }
@@ -52,11 +52,11 @@ namespace WorldCache
         /// </summary>
         internal static volatile bool Fresh;
 
-        // Of de wereldgeneratie vaststaat. Eerder worden gewijzigde controlegetallen niet bewaard en wordt
-        // er niets weggegooid.
+        // Whether the world generation is final. Before that, changed signatures are not stored and
+        // nothing is thrown away.
         private static bool final;
 
-        // De map van het laatste bezoek, die mogelijk nog schrijft.
+        // The folder of the last visit, which may still be writing.
         private static Store finishing;
 
         internal static Stage Get(string id)
@@ -64,7 +64,6 @@ namespace WorldCache
             lock (gate) return stages.TryGetValue(id ?? "", out Stage s) ? s : null;
         }
 
-        // De stages, ingebouwde eerst, daarna naar id.
         internal static List<Stage> All()
         {
             // Built-in stages first, then by id in ordinal order.
@@ -97,7 +96,7 @@ namespace WorldCache
 
         private static void Remember(string guid)
         {
-            // laadt de lijst als dat nog niet gebeurd is
+            // loads the list if that has not happened yet
             IsRegistrant(guid);
             // Add returns false for a known mod, so the file is only rewritten when a new one
             // appears.
@@ -116,7 +115,7 @@ namespace WorldCache
             lock (gate) stages[stage.Id] = stage;
         }
 
-        // Een mod die meedoet. false bij een ongeldig of bezet id.
+        // A mod taking part. false for an invalid or taken id.
         internal static bool Register(Stage stage)
         {
             // Ids starting with "game." are reserved for the built-in stages and the generator.
@@ -136,26 +135,26 @@ namespace WorldCache
                         Plugin.Warn("stage '" + stage.Id + "' of " + stage.Owner + " refused: it belongs to " + taken.Owner);
                         return false;
                     }
-                    // dezelfde mod opnieuw: de tellers gaan mee
+                    // the same mod again: the counters carry over
                     stage.Hits = taken.Hits;
                     stage.Misses = taken.Misses;
                     stage.Saves = taken.Saves;
                 }
                 Remember(stage.Owner);
-                // geregistreerd terwijl een wereld open is: verdwijnt weer bij het sluiten
+                // registered while a world is open: it goes again when the world closes
                 stage.WorldScoped = store != null;
                 stage.State = StageState.Waiting;
                 stages[stage.Id] = stage;
                 Plugin.Log("stage " + stage.Id + " registered by " + stage.Owner + " v" + stage.Version
                            + " (config " + stage.ConfigHash
                            + (stage.Deps.Length > 0 ? ", needs " + string.Join(",", stage.Deps) : "") + ")");
-                // een wereld die al open is: meteen controleren
+                // a world that is already open: checked at once
                 if (store != null) { CheckGenerator(null); Check(stage, 0); }
             }
             return true;
         }
 
-        // De generator van een wereld start - ook bij dezelfde wereld opnieuw.
+        // A world's generator starts - also for the same world again.
         internal static void OpenWorld(World world)
         {
             lock (gate)
@@ -170,7 +169,7 @@ namespace WorldCache
                     return;
                 }
                 CloseWorld();
-                // Het vorige bezoek aan deze wereld schrijft nog: eerst daarop wachten.
+                // The last visit to this world is still writing: that is waited for first.
                 if (finishing != null && finishing.Writing && finishing.Name == wname)
                 {
                     Stopwatch sw = Stopwatch.StartNew();
@@ -183,21 +182,21 @@ namespace WorldCache
                 store.Written = Prepare.OnWritten;
                 meta = store.ReadMeta();
                 worldParts = WorldKey.World(world);
-                final = false;                        // de spawnplek staat er nog niet
+                final = false;                        // the spawn point is not there yet
                 opened.Reset(); opened.Start();
                 entryLogged = false;
                 // The counters count this world only.
-                foreach (Stage s in stages.Values) { s.Hits = 0; s.Misses = 0; s.Saves = 0; }  // van deze wereld
+                foreach (Stage s in stages.Values) { s.Hits = 0; s.Misses = 0; s.Saves = 0; }
                 generatorSignature = null;
                 Plugin.Log("world " + world.m_name + " (" + store.Name + "): cache in " + store.Root);
                 CheckGenerator("entering the world");
-                // elke stage opnieuw controleren
+                // every stage is checked again
                 foreach (Stage s in stages.Values.ToList()) { s.Signature = null; s.State = StageState.Waiting; }
                 foreach (Stage s in stages.Values.ToList()) Check(s, 0);
             }
         }
 
-        // Controleert de generatie opnieuw; makeFinal zet hem vast.
+        // Checks the generation again; makeFinal makes it final.
         internal static void Recheck(string reason, bool makeFinal)
         {
             lock (gate)
@@ -220,12 +219,12 @@ namespace WorldCache
                 Stopwatch sw = Stopwatch.StartNew();
                 Store old = store;
                 store = null;
-                // bij het afsluiten van het spel even op de laatste stukken wachten
+                // when the game quits, the last pieces are waited for a moment
                 old.Close(Plugin.Quitting ? 1000 : 0);
                 // Kept so that reopening this world can wait for these writes.
                 finishing = old;
 
-                // de stages die tijdens de wereld geregistreerd zijn
+                // the stages registered while the world was open
                 foreach (string id in stages.Values.Where(s => s.WorldScoped && !s.Builtin).Select(s => s.Id).ToList())
                     stages.Remove(id);
                 foreach (Stage s in stages.Values) { s.State = StageState.Waiting; s.Signature = null; }
@@ -237,8 +236,8 @@ namespace WorldCache
             }
         }
 
-        // De delen van de wereldgeneratie nu; true als ze veranderen ten opzichte van de meest recente
-        // controle.
+        // The world generation's parts now; true if they changed since the latest
+        // check.
         private static bool CheckGenerator(string reason)
         {
             genParts = WorldKey.Generation();
@@ -261,7 +260,7 @@ namespace WorldCache
                                all));
             generatorSignature = sig;
 
-            // een gewijzigde generatie wordt pas bewaard als hij vaststaat
+            // a changed generation is stored only once it is final
             if (!was || final)
             {
                 meta["stage:" + Generator] = sig;
@@ -271,7 +270,7 @@ namespace WorldCache
             return true;
         }
 
-        // De handtekening van deze stage bepalen, en daarna die van de stages die ervan afhangen.
+        // Works out this stage's signature, then those of the stages that depend on it.
         private static void Check(Stage stage, int depth)
         {
             // The depth limit stops endless recursion when stages depend on each other in a cycle.
@@ -366,7 +365,7 @@ namespace WorldCache
             }
         }
 
-        // Waar een wachtende stage op wacht.
+        // What a waiting stage waits for.
         private static string Missing(Stage s)
         {
             List<string> waiting = s.Deps.Where(d => d != Generator && (!stages.TryGetValue(d, out Stage dep) || dep.State == StageState.Waiting)).ToList();
@@ -376,7 +375,6 @@ namespace WorldCache
             return " for " + string.Join(",", waiting);
         }
 
-        // Een dedicated server zonder speler: na 30 s staat de generatie vast.
         internal static void Tick()
         {
             if (store == null || final) return;
@@ -402,7 +400,7 @@ namespace WorldCache
             return string.Join("; ", reasons);
         }
 
-        // De steekproef nu, of later als de stage er nu geen duldt (CanVerify).
+        // The spot check now, or later if the stage allows none now (CanVerify).
         private static void StartCheck(Stage stage)
         {
             stage.State = StageState.Checking;
@@ -434,7 +432,7 @@ namespace WorldCache
             }
         }
 
-        // Een paar willekeurige bestanden van de stage op een achtergrondthread nagaan.
+        // Checks a few random files of the stage on a background thread.
         private static void RunCheck(Stage stage)
         {
             // The store and key are captured now. The background work compares them again before
