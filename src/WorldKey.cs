@@ -10,7 +10,7 @@ using HarmonyLib;
 
 namespace WorldCache;
 
-/// <summary>   A world key.  </summary>
+/// <summary>   The parts of the stages' keys: the world, the loaded mods and the mods patching the generation or the map.  </summary>
 internal static class WorldKey
 {
     /// <summary>
@@ -29,16 +29,11 @@ internal static class WorldKey
     };
 
     /// <summary>
-    ///     Generation.</summary>
-    /// <returns>
-    ///     A SortedDictionary&lt;string,string&gt;</returns>
+    ///     The mods patching the world generation, each under "gen:" and its id.</summary>
     internal static SortedDictionary<string, string> Generation() => Patches("gen:", IsGeneration);
 
     /// <summary>
-    ///     Query if 'm' is generation.</summary>
-    /// <param name="m">    The MethodBase to process.</param>
-    /// <returns>
-    ///     True if generation, false if not.</returns>
+    ///     Whether a patched method takes part in the world generation.</summary>
     private static bool IsGeneration(MethodBase m)
     {
 	    // Methods named "RPC_…" or containing "GlobalKey" are dropped before the type checks, so
@@ -56,13 +51,11 @@ internal static class WorldKey
 	                                                     name == "GetGroundData");
     }
 
-    /// <summary>   Map.    </summary>
-    /// <returns>   A SortedDictionary&lt;string,string&gt;</returns>
+    /// <summary>   The mods patching the drawing of the world map, each under "map:" and its id.    </summary>
     internal static SortedDictionary<string, string> Map() => Patches("map:",
 	    delegate(MethodBase m) { return m.DeclaringType == typeof(Minimap) && MapMethods.Contains(m.Name); });
 
     /// <summary>   The loaded mods and their versions.  </summary>
-    /// <returns>   A new instance of the SortedDictionary&lt;string, string&gt; class. </returns>
     internal static SortedDictionary<string, string> Mods()
     {
 	    // Ordinal sorting keeps the order the same from run to run, which the signature hash
@@ -80,14 +73,11 @@ internal static class WorldKey
 
     /// <summary>
     ///     Whether the mod is left out of the key.</summary>
-    /// <returns>
-    ///     True if ignored, false if not.</returns>
     private static bool Ignored(string guid) => Plugin.IgnoredMods.Contains(guid);
 
-    /// <summary>   Patches.    </summary>
-    /// <param name="prefix">   The prefix.  </param>
-    /// <param name="wanted">   The wanted.  </param>
-    /// <returns>   A SortedDictionary&lt;string,string&gt;</returns>
+    /// <summary>   The owners of patches on the wanted methods, each with its version, settings hash and patched methods.    </summary>
+    /// <param name="prefix">   Put before each owner's id.  </param>
+    /// <param name="wanted">   Which patched methods count.  </param>
     private static  SortedDictionary<string, string> Patches(string prefix, Func<MethodBase, bool> wanted)
     {
 	    Dictionary<string, SortedSet<string>> who = new Dictionary<string, SortedSet<string>>(StringComparer.Ordinal);
@@ -140,9 +130,7 @@ internal static class WorldKey
     /// <summary>   The plugins, by their assembly.  </summary>
     private static readonly Dictionary<Assembly, PluginInfo> byAssembly = new Dictionary<Assembly, PluginInfo>();
 
-    /// <summary>   Plugin of.   </summary>
-    /// <param name="assembly"> The assembly.    </param>
-    /// <returns>   A PluginInfo.   </returns>
+    /// <summary>   The loaded plugin whose instance comes from the assembly, or null.   </summary>
     internal static PluginInfo PluginOf(Assembly assembly)
     {
 	    if (assembly == null) return null;
@@ -161,8 +149,6 @@ internal static class WorldKey
     }
 
     /// <summary>   A short hash of the plugin's settings.   </summary>
-    /// <param name="plugin">   The plugin.  </param>
-    /// <returns>   A string.   </returns>
     private static string ConfigHash(PluginInfo plugin)
     {
 	    try
@@ -191,25 +177,18 @@ internal static class WorldKey
 	    }
     }
 
-    /// <summary>   Signature.   </summary>
+    /// <summary>   The hash of the parts, in their order: the key that is stored and compared.   </summary>
     /// <param name="groups">   The parts of the key.    </param>
-    /// <returns>   A string.   </returns>
     internal static string Signature(params IDictionary<string, string>[] groups) =>
         Codec.Hash(string.Join("\n", groups.SelectMany(g => g).Select(kv => kv.Key + "=" + kv.Value)));
 
     /// <summary>
-    ///     Serializes the given parts.</summary>
-    /// <param name="parts">    The parts.</param>
-    /// <returns>
-    ///     A string.</returns>
+    ///     The parts as one line of text, as meta.txt keeps them.</summary>
     internal static string Serialize(IDictionary<string, string> parts) =>
         string.Join("\x1F", parts.Select(kv => kv.Key + "\x1E" + kv.Value));
 
     /// <summary>
-    ///     Deserializes the given text.</summary>
-    /// <param name="text"> The serialized text.</param>
-    /// <returns>
-    ///     A Dictionary&lt;string,string&gt;</returns>
+    ///     The parts read back from the text Serialize makes.</summary>
     internal static Dictionary<string, string> Deserialize(string text)
     {
 	    Dictionary<string, string> result = new Dictionary<string, string>(StringComparer.Ordinal);
@@ -225,10 +204,7 @@ internal static class WorldKey
 	    return result;
     }
 
-    /// <summary>   Describes the given before.     </summary>
-    /// <param name="before">   The before.  </param>
-    /// <param name="now">      The now.     </param>
-    /// <returns>   A string.   </returns>
+    /// <summary>   What changed from the parts before to the parts now, in words for the log.     </summary>
     internal static string Describe(IDictionary<string, string> before, IDictionary<string, string> now)
     {
 	    List<string> changes = new List<string>();
@@ -246,9 +222,7 @@ internal static class WorldKey
 	    return changes.Count == 0 ? "(нет различий)" : string.Join("; ", changes);
     }
 
-    /// <summary>   Name.     </summary>
-    /// <param name="part"> The key of the part. </param>
-    /// <returns>   A string.   </returns>
+    /// <summary>   The key of a part in words.     </summary>
     private static string Name(string part)
     {
 	    // Splits at the first colon only: "gen:harmony:abc" becomes prefix "gen" and name
@@ -271,9 +245,7 @@ internal static class WorldKey
     }
 
     /// <summary>
-    ///     Generation owners.</summary>
-    /// <returns>
-    ///     A string.</returns>
+    ///     The mods patching the generation now, in one line for the log.</summary>
     internal static string GenerationOwners()
     {
 	    SortedDictionary<string, string> owners = Generation();
@@ -282,6 +254,6 @@ internal static class WorldKey
     }
 
     /// <summary>
-    ///     Map methods.</summary>
+    ///     The methods of the map whose patches count for the map's key.</summary>
     private static readonly string[] MapMethods = { "GenerateWorldMap", "GetPixelColor", "GetMaskColor" };
 }

@@ -6,34 +6,30 @@ using WorldCache;
 
 namespace Welvotra;
 
-/// <summary>   Admin menu tab. </summary>
+/// <summary>   The cache's tab in the admin menu. </summary>
 public static class AdminMenuTab
 {
-    /// <summary>   Whether it looked yet. </summary>
+    /// <summary>   Whether the admin menu's panel API was looked up yet. </summary>
     private static bool looked;
 
-    /// <summary>   The shared styles. </summary>
+    /// <summary>   The panel API's methods, this and the four below, each null where the admin menu lacks it. </summary>
     private static MethodInfo style;
 
-    /// <summary>   Px.     </summary>
     private static MethodInfo px;
 
-    /// <summary>   Section. </summary>
     private static MethodInfo section;
 
-    /// <summary>   Hint.   </summary>
     private static MethodInfo hint;
 
-    /// <summary>   Later.  </summary>
     private static MethodInfo later;
 
     /// <summary>   The styles, once looked up. </summary>
     private static readonly Dictionary<string, GUIStyle> styles = new Dictionary<string, GUIStyle>();
 
-    /// <summary>   When to look again. </summary>
+    /// <summary>   When the usage and the stage table are read again. </summary>
     private static float nextStats;
 
-    /// <summary>   The last clear, spoken about. </summary>
+    /// <summary>   What the last clear reported. </summary>
     private static string lastAction;
 
     /// <summary>   How much cache there is. </summary>
@@ -42,24 +38,21 @@ public static class AdminMenuTab
     /// <summary>   The stages, already sized.  </summary>
     private static List<string[]> rows = new List<string[]>();
 
-    /// <summary>   The mod's window's drawing. </summary>
-    /// <returns>   A string containing the tabulation information for UI purposes 
-    ///             in JSON-format.</returns>
+    /// <summary>   The tab's id, titles and order, as JSON for the admin menu. </summary>
     public static string GetTabInfo() => "{\"Api\":1,\"Id\":\"worldcache.cache\",\"Title\":\"World cache\"," +
                                          "\"TitleRu\":\"Кэш мира\",\"Order\":60,\"MainMenu\":true}";
 
     /// <summary>   Whether the tab is shown. </summary>
-    /// <value> True if this AdminMenuTab is tab visible, false if not. </value>
     public static bool IsTabVisible => true;
 
-    /// <summary>   The mod's window's drawing. </summary>
+    /// <summary>   Looks up the admin menu's panel API, once. </summary>
     private static void Look()
     {
         // Runs once per session; if the panel API is missing, it is not looked for again.
         if (looked) return;
         looked = true;
-        // Каждый метод отдельно: в сборке без нужного нам метода мы делаем то,
-        // что делаем без PanelKit, и не падаем всей вкладкой (2026-11-13).
+        // Each method is looked up on its own: where the admin menu lacks one, its helper does
+        // what it does without the API, and the tab as a whole does not fail.
         Type api = Type.GetType("AdminMenu.PanelApi, AdminMenu");
         // Without the API type all five methods stay null, and each helper below uses its
         // fallback.
@@ -71,10 +64,9 @@ public static class AdminMenuTab
         later = api.GetMethod("Later");
     }
 
-    /// <summary>   The mod's window's drawing. </summary>
+    /// <summary>   The admin menu's style of that name, or the game's own. </summary>
     /// <param name="name">         The style's name.</param>
     /// <param name="otherwise">    The game's own. </param>
-    /// <returns>   A GUIStyle.     </returns>
     private static GUIStyle Style(string name, GUIStyle otherwise)
     {
         // Cached by name only, the fallback too, so the first style found for a name is used for
@@ -87,19 +79,17 @@ public static class AdminMenuTab
         return result;
     }
 
-    /// <summary>   The mod's window's drawing. </summary>
+    /// <summary>   A size as the admin menu scales it; unscaled without the API. </summary>
     /// <param name="p">    The size, in points.</param>
-    /// <returns>   A float.      </returns>
     private static float Px(float p) => px != null ? (float)px.Invoke(null, new object[] { p }) : p;
 
-    /// <summary>   The mod's window's drawing. </summary>
+    /// <summary>   A section header of the admin menu; true when the section's rows are drawn. </summary>
     /// <param name="title">    The title.  </param>
-    /// <param name="key">      The key to look up. </param>
-    /// <returns>   True if it succeeds, false if it fails. </returns>
+    /// <param name="key">      The section's id. </param>
     private static bool Section(string title, string key) =>
         section == null || (bool)section.Invoke(null, new object[] { title, key });
 
-    /// <summary>   The mod's window's drawing. </summary>
+    /// <summary>   A tip for the last control drawn. </summary>
     /// <param name="text"> The text to display.    </param>
     private static void Hint(string text)
     {
@@ -109,8 +99,8 @@ public static class AdminMenuTab
             hint.Invoke(null, new object[] { GUILayoutUtility.GetLastRect(), text });
     }
 
-    /// <summary>   The mod's window's drawing. </summary>
-    /// <param name="a">    The Action to process.  </param>
+    /// <summary>   Runs the action when the admin menu says, or at once without the API. </summary>
+    /// <param name="a">    The action.  </param>
     private static void Later(Action a)
     {
         // Without the API the action runs at once, in the middle of the current GUI pass.
@@ -118,13 +108,12 @@ public static class AdminMenuTab
         else a();
     }
 
-    /// <summary>   The mod's window's drawing. </summary>
-    /// <param name="ru">   The russian m_text.  </param>
-    /// <param name="en">   The english m_text.  </param>
-    /// <returns>   A string.   </returns>
+    /// <summary>   The text in the game's language, as Plugin.T. </summary>
+    /// <param name="ru">   The Russian text.  </param>
+    /// <param name="en">   The English text.  </param>
     private static string T(string ru, string en) => Plugin.T(ru, en);
 
-    /// <summary>   The mod's window's drawing. </summary>
+    /// <summary>   Reads the usage and the stage table. </summary>
     private static void Stats()
     {
         // At most once a second; unscaled time keeps it updating while the game's time scale is
@@ -153,8 +142,8 @@ public static class AdminMenuTab
         }
     }
 
-    /// <summary>   The mod's window's drawing. </summary>
-    /// <param name="width">    The width.  </param>
+    /// <summary>   Draws the tab: the cache, the stage table and the preparation. </summary>
+    /// <param name="width">    The tab's width.  </param>
     public static void DrawTab(float width)
     {
         // Must run before the first Style call, or Style would cache the skin fallbacks for good.
@@ -295,8 +284,7 @@ public static class AdminMenuTab
         }
     }
 
-    /// <summary>   The mod's window's drawing. </summary>
+    /// <summary>   A size in MB, or in GB from 1024 MB. </summary>
     /// <param name="mb">   The disk space, in megabytes. </param>
-    /// <returns>   A string.    </returns>
     private static string Size(int mb) => mb < 1024 ? mb + T(" МБ", " MB") : (mb / 1024f).ToString("0.#") + T(" ГБ", " GB");
 }
